@@ -1,0 +1,11 @@
+using RtMidi.Core.Enums;
+
+namespace Midi.VSTLive
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    internal class Part
+    {
+    }
+}
