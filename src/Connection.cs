@@ -1,4 +1,3 @@
-using BarRaider.SdTools.Wrappers;
 using Midi.Messages;
 using System;
 using System.Collections.Generic;

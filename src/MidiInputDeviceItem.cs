@@ -3,7 +3,7 @@ using RtMidi.Core.Devices.Infos;
 using RtMidi.Core.Enums;
 using Midi.Messages;
 using System.Collections.Concurrent;
-using static StreamDeckTools.Logger;
+using static StreamDeckLogger.MyLogger;
 
 namespace Midi
 {

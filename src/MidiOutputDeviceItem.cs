@@ -1,7 +1,7 @@
 using RtMidi.Core.Devices;
 using Midi.Messages;
 using RtMidi.Core.Devices.Infos;
-using static StreamDeckTools.Logger;
+using static StreamDeckLogger.MyLogger;
 
 namespace Midi
 {

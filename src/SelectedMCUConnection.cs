@@ -1,5 +1,4 @@
 using BarRaider.SdTools;
-using BarRaider.SdTools.Wrappers;
 using RtMidi.Core.Devices;
 using RtMidi.Core.Enums;
 using RtMidi.Core.Messages;
