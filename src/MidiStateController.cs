@@ -574,11 +574,11 @@ namespace Midi
 						}
 					else
 						{
-						// This path uses control - 127 for the coarse part and adds 32 for the
-						// fine part. For example, 135 reads controls 8 and 40. The result is
+						// This path uses control - 128 for the coarse part and adds 32 for the
+						// fine part. For example, 135 reads controls 7 and 39. The result is
 						// coarse*128 + fine, and it is 0 unless both parts are stored.
-						var msbstate = Find_ControlChange(midiIn, channel, control - 127);
-						var lsbstate = Find_ControlChange(midiIn, channel, control - 127 + 32);
+						var msbstate = Find_ControlChange(midiIn, channel, control - 128);
+						var lsbstate = Find_ControlChange(midiIn, channel, control - 128 + 32);
 						if (msbstate != null && lsbstate != null)
 							{
 							return (msbstate.Message.Value * 128) + lsbstate.Message.Value;
