@@ -511,10 +511,16 @@ namespace Midi
 
         protected void NoteOnSent(NoteOnMessage message, List<string> eventChain)
         {
+            if (message.MidiIn != MidiIn) return;
+            // Switches sent by other connections on the same input port are passed on, as faders
+            // are in PitchBendSent.
+            if (!eventChain.Contains(ID) || AllowEventToOriginator) SwitchSentEvent?.Invoke(Get_Switch(message.Key), eventChain);
         }
 
         protected void NoteOffSent(NoteOffMessage message, List<string> eventChain)
         {
+            if (message.MidiIn != MidiIn) return;
+            if (!eventChain.Contains(ID) || AllowEventToOriginator) SwitchSentEvent?.Invoke(Get_Switch(message.Key), eventChain);
         }
 
         protected void ProgramChangeSent(ProgramChangeMessage message, List<string> eventChain)

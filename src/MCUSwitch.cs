@@ -15,9 +15,9 @@ namespace Midi
         {
             eLedState led = eLedState.Off;
 
-            // Only 1 and 127 count as on; any other value, including 0, leaves the lamp Off, so
-            // Flashing never results here.
-            if (value == 1) led = eLedState.On;
+            // 1 makes the lamp flash and 127 lights it; any other value, including 0, leaves it
+            // Off.
+            if (value == 1) led = eLedState.Flashing;
             else if (value == 127) led = eLedState.On;
 
 
@@ -30,9 +30,8 @@ namespace Midi
 
         public int Key
         {
-            // Codes 0x64 to 0x76 are shifted down by 0x64, so Zoom (0x64) gives Key 0 and Scrub
-            // (0x65) gives Key 1.
-            get { return ID >= 0x64 && ID <= 0x76 ? ID - 0x64 : ID; }
+            // The switch code itself, so Zoom (0x64) gives Key 0x64.
+            get { return ID; }
         }
         public bool HaveButtonStates
         {
@@ -83,7 +82,7 @@ namespace Midi
         }
 
         /// <summary>
-        /// Tested against Key, so a shifted code can also land in a channel block.
+        /// Tested against Key, the switch code, or against the matching Selected code.
         /// </summary>
         public bool IsRec  { get { return (Key < (int)eSwitchID.Solo_Ch1 || ID == (int)eSwitchID.Rec_Selected); } }
         public bool IsSolo { get { return (Key >= (int)eSwitchID.Solo_Ch1 && Key < (int)eSwitchID.Mute_Ch1 || ID == (int)eSwitchID.Solo_Selected); } }

@@ -70,6 +70,25 @@ namespace Midi.Tests
         }
 
         public List<byte[]> HeardSysEx => Heard<SysExMessage>().Select(m => m.Data).ToList();
+
+        public void SendSysEx(params byte[] data) => Output.Send(new SysExMessage(data));
+    }
+
+    internal static class Mcu
+    {
+        private static int lastDevice;
+
+        /// <summary>Device numbers are keys of the shared MCUDeviceController: one per test.</summary>
+        public static int NextDevice() => Interlocked.Increment(ref lastDevice);
+
+        public static List<bool> Extenders(params int[] extenders) => Enumerable.Range(1, 100).Select(extenders.Contains).ToList();
+
+        public static MCUConnection Connect(OtherEnd end, int device, string id = "mcu", int vuTimeout = 3000, bool allowEventToOriginator = false)
+        {
+            var mcu = new MCUConnection(id, device, end.LibraryIn, end.LibraryOut, vuTimeout, Extenders(), allowEventToOriginator);
+            Wait.Connected(() => mcu.IsConnected);
+            return mcu;
+        }
     }
 
     internal static class Wait
