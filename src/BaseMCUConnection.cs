@@ -218,9 +218,8 @@ namespace Midi
 
         protected void PortexistenceChanged(string port, bool isInput, bool portExists)
         {
-            // Only the input port name is compared, so an output port change is forwarded only
-            // when it shares that name.
-            if (port != MidiIn) return;
+            // Changes of either port are forwarded, since IsConnected needs both.
+            if (port != MidiIn && port != MidiOut) return;
             MidiPorts_StateChangedEvent?.Invoke(port, isInput, portExists);
         }
 

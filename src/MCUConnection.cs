@@ -18,6 +18,7 @@ namespace Midi
             MidiIn = inPort;
             MidiOut = outPort;
             ID = contextID;
+            DeviceNr = deviceNr;
             AllowEventToOriginator = allowEventToOriginator;
             VUTimeout = vutimeout;
             IsExtender = isExtender;

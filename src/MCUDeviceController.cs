@@ -69,9 +69,11 @@ namespace Midi
                     if (dev.MidiIn != midiIn) MidiController.Instance.AttachToMidiInput(dev.ID, midiIn, true);
                     if (dev.MidiOut != midiOut) MidiController.Instance.AttachToMidiOutput(dev.ID, midiOut, true);
 
+                    bool portsChanged = dev.MidiIn != midiIn || dev.MidiOut != midiOut;
                     dev.MidiIn = midiIn;
                     dev.MidiOut = midiOut;
                     dev.IsExtender = isExtender;
+                    if (portsChanged) MCUPortChangedEvent?.Invoke(devNr, midiIn, midiOut);
                 }
             }
         }

@@ -407,8 +407,8 @@ namespace Midi
                 TimeItems.Add(item);
             }
 
-            // The low nibble of the control selects the time code digit. For example, control 0x43
-            // sets digit 3.
+            // The low nibble of the control selects the time code digit, counted from the right.
+            // For example, control 0x40 sets the rightmost digit, position 9.
             var digit = control & 0x0F;
             // Same 6-bit mask and space substitution as the multi-byte time code path.
             byte targ = (byte)(value & 0x3F);
@@ -417,7 +417,7 @@ namespace Midi
 
             if (StreamDeckLogger.MyLogger.ShouldILog) StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $@"MCUProtocolCtrl:ReceiveTimeCodeSingle [insertAt({digit}) character({character})]");
 
-            item.TimeCode.SetTimeCode(digit, character);
+            item.TimeCode.SetTimeCode(9 - digit, character);
             // Fires on every digit, even when the character has not changed.
             TimeCodeChangedEvent?.Invoke(midiIn);
         }
@@ -445,13 +445,9 @@ namespace Midi
             }
 
             var characters = Tools.GetASCIIString(arr);
-            // Drops the last character in reversed order, which comes from message[1]. The string
-            // is one shorter than the payload.
-            characters = characters.Substring(0, characters.Length - 1);
-            // The characters are right-aligned to position 9. For example, a payload of 11 bytes
-            // gives 10 characters, 9 after the drop, and insertAt = 0. A payload with fewer than 2
-            // bytes leaves an empty string, and Substring then throws.
-            var insertAt = 9 - characters.Length;
+            // The characters are right-aligned, so message[1] lands at position 9 as control 0x40
+            // does. For example, a payload of 10 digits gives insertAt = 0.
+            var insertAt = 10 - characters.Length;
 
             if (StreamDeckLogger.MyLogger.ShouldILog) StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $@"MCUProtocolCtrl:ReceiveTimeCodeMultiple [{ID} insertAt({insertAt}) character({characters})]");
 

@@ -61,6 +61,7 @@ namespace Midi
 		public SelectedMCUConnection(string contextID, int deviceNr, string inPort, string outPort, int vutimeout, List<bool> isExtender, bool allowEventToOriginator)
 		{
 			ID = contextID;
+			DeviceNr = deviceNr;
 			AllowEventToOriginator = allowEventToOriginator;
 			VUTimeout = vutimeout;
 			IsExtender = isExtender;

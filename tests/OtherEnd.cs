@@ -76,10 +76,24 @@ namespace Midi.Tests
 
     internal static class Mcu
     {
-        private static int lastDevice;
+        private static int lastDevice = 1;
+        private static OtherEnd main;
 
         /// <summary>Device numbers are keys of the shared MCUDeviceController: one per test.</summary>
         public static int NextDevice() => Interlocked.Increment(ref lastDevice);
+
+        /// <summary>
+        /// The other end of device 1, the lowest-numbered device and no extender, so the main
+        /// device of the run.
+        /// </summary>
+        public static OtherEnd Main
+        {
+            get
+            {
+                if (main == null) Connect(main = new OtherEnd("main"), 1, "main");
+                return main;
+            }
+        }
 
         public static List<bool> Extenders(params int[] extenders) => Enumerable.Range(1, 100).Select(extenders.Contains).ToList();
 
