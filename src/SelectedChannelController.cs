@@ -176,8 +176,8 @@ namespace Midi
             if (message.Channel != SelectedTrack || message.MidiIn != SelectedMidiIn)
                 return;
 
-            // Duplicate fader levels are dropped. Unlike the vpot cache, this cache is not reset
-            // on a channel change.
+            // Duplicate fader levels are dropped. Like the vpot cache, this cache is reset on a
+            // channel change.
             if (message.Value == KnownFaderLevel)
                 return;
 
@@ -214,7 +214,7 @@ namespace Midi
             if (message.Track != SelectedTrack || message.MidiIn != SelectedMidiIn)
                 return;
 
-            if (message.VU == vUData.OldVUValue)
+            if (message.VU == vUData.VUValue)
                 return;
 
             // The previous value is kept in OldVUValue before the new meter level is stored.
@@ -452,10 +452,11 @@ namespace Midi
                 selectedMidiOut = midiOut;
                 selectedTrack = track;
                 selectedDeviceNr = deviceNr;
-                // Cached VU and vpot values belong to the old channel. They are reset so the first
-                // value from the new channel is not dropped as a duplicate.
+                // Cached VU, vpot and fader values belong to the old channel. They are reset so the
+                // first value from the new channel is not dropped as a duplicate.
                 vUData = new MCUVU();
                 KnownVpotValue = -1;
+                KnownFaderLevel = -1;
 
                 // Cancelling the previous token stops a pending handler, so only the newest
                 // selection is announced after the delay.
