@@ -65,6 +65,24 @@ namespace Midi.Tests
         }
 
         [Fact]
+        public void SentEventsReachOtherConnectionsAndTheSenderOnlyIfAllowed()
+        {
+            string port = MidiController.Instance.GetInternalPorts(6)[5];
+            using var sender = new Connection("sender", port, port);
+            using var listener = new Connection("listener", port, port);
+            using var hearsItself = new Connection("hears itself", port, port, true);
+            var heard = new List<string>();
+            sender.ControlChangeSentEvent += (m, chain) => heard.Add("sender");
+            listener.ControlChangeSentEvent += (m, chain) => heard.Add("listener");
+            hearsItself.ControlChangeSentEvent += (m, chain) => heard.Add("hears itself");
+
+            sender.Send_ControlChange(0, 1, 2);
+            hearsItself.Send_ControlChange(0, 1, 3);
+
+            Assert.Equal(new[] { "listener", "hears itself", "sender", "listener", "hears itself" }, heard);
+        }
+
+        [Fact]
         public void InternalPortLoopsBack()
         {
             string port = MidiController.Instance.GetInternalPorts(7)[6];
