@@ -85,6 +85,7 @@ namespace Midi.Tests
                 states.SaveMidiState(new NRPNMessage("a", 0, 300, 1234, "p"));
                 states.SaveMidiState(new ProgramChangeMessage("a", 0, 5, "p"));
                 states.SaveMidiState(new PitchBendMessage("a", 0, 9000, "p"));
+                states.SaveMidiState(new PolyphonicKeyPressureMessage("a", 5, 61, 33, "p"));
                 states.SetSaveState(true, path, 1);
                 Assert.True(Wait.Until(() => File.Exists(path), 4000));
             }
@@ -95,6 +96,7 @@ namespace Midi.Tests
             Assert.Equal(90, restored.GetState_Note("p", 0, 60));
             Assert.Equal(1234, restored.GetState_NRPN("p", 0, 300));
             Assert.Equal(5, restored.GetState_ProgramChange("p", 0));
+            Assert.Equal(33, restored.GetState_PolyphonicKeyPressure("p", 5, 61));
         }
 
         [Fact]

@@ -13,11 +13,8 @@ namespace Midi.Messages
 
         // iMessage interface
         public int Value { get => Pressure; set { } }                              // interface member
-        /// <summary>
-        /// The ports are internal, unlike most message types, so outside code cannot read them.
-        /// </summary>
-        internal string MidiOut { get; set; }
-        internal string MidiIn { get; set; }
+        public string MidiOut { get; set; }
+        public string MidiIn { get; set; }
         // iMessage interface
         public string ID { get; set; }
 
