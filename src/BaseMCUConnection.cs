@@ -488,8 +488,9 @@ namespace Midi
                 return vu;
 
             }
-            // A track with no meter data yet returns a blank meter, never null.
-            return new MCUVU();
+            // A track with no meter data yet returns a blank meter of that track and its mute
+            // state, never null.
+            return new MCUVU() { Track = track, IsMuted = MidiStateController.Instance.GetState_Note(MidiIn, 0, track + 16) == 0x7F };
         }
 
         protected void DisposeVU()

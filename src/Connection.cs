@@ -325,7 +325,7 @@ namespace Midi
             {
                 StreamDeckLogger.MyLogger.Log(BarRaider.SdTools.TracingLevel.DEBUG, $"Connection:Send_SysEx [{localID ?? ID} port({MidiOut}), data({data})]");
             }
-            return Send_SysEx(bytes, eventChain, localID);
+            return bytes != null && Send_SysEx(bytes, eventChain, localID);
         }
 
         /// <summary>
@@ -344,16 +344,15 @@ namespace Midi
                 string[] stringBytes = s.Split(" :;.,-\"".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                 foreach (string number in stringBytes)
                 {
-                    // A token that is not a hex number, or is larger than FF, is dropped without
-                    // notice, so the result can be shorter than the token count. Null or blank
-                    // input gives an empty list.
+                    // A token that is not a hex number, or is larger than FF, gives null, so a
+                    // malformed message is not sent. Null or blank input gives an empty list.
                     try
                     {
                         bytes.Add(Convert.ToByte(number, 16));
                     }
                     catch
                     {
-                        //  ignored
+                        return null;
                     }
                 }
             }

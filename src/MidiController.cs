@@ -918,7 +918,11 @@ namespace Midi
         /// </summary>
         private IMidiOutputDevice ConnectedMidiOutPort(string port)
         {
-            var connectedPort = OutputDevices.Where(x => x.port == port).Select(x => x.midiOutputDevice).FirstOrDefault();
+            IMidiOutputDevice connectedPort;
+            lock (MidiOutLock)
+            {
+                connectedPort = OutputDevices.Where(x => x.port == port).Select(x => x.midiOutputDevice).FirstOrDefault();
+            }
             if (connectedPort != null)
             {
                 if (!connectedPort.IsOpen)
@@ -1295,7 +1299,7 @@ namespace Midi
                 eventChain.Add(contextID);
                 if (isInternal(message.MidiOut))
                 {
-                    MidiStateController.Instance.PitchBendReceived(message);
+                    MidiStateController.Instance.PitchBendSent(message);
                     PitchBendSentEvent?.Invoke(message, eventChain);
                     var internalMessage = message.Clone();
                     internalMessage.MidiIn = internalMessage.MidiOut;
@@ -1313,7 +1317,7 @@ namespace Midi
                         if (retVal)
                         {
                             if (MyLogger.ShouldILog) MyLogger.Log(TracingLevel.DEBUG, $"MidiController:Send_PitchBend [{contextID} message successfully sent: {message}]");
-                            MidiStateController.Instance.PitchBendReceived(message);
+                            MidiStateController.Instance.PitchBendSent(message);
                             PitchBendSentEvent?.Invoke(message, eventChain);
                         }
                         else
@@ -1364,21 +1368,30 @@ namespace Midi
 
 
                     DisposeConnectionToken();
+                    // The watcher thread finishes its cycle first, so it cannot reopen a port
+                    // closed below.
+                    if (ConnectionThread != Thread.CurrentThread) ConnectionThread?.Join();
 
                     MidiStateController.Instance.Dispose();
                     SelectedChannelController.Instance.Dispose();
                     MCUDeviceController.Instance.Dispose();
-                    foreach (var i in OutputDevices)
+                    lock (MidiOutLock)
                     {
-                        DisconnectMidiOutPort(i?.midiOutputDevice);
-                        i.midiOutputDevice = null;
-                        i.midiOutputDeviceInfo = null;
+                        foreach (var i in OutputDevices)
+                        {
+                            DisconnectMidiOutPort(i?.midiOutputDevice);
+                            i.midiOutputDevice = null;
+                            i.midiOutputDeviceInfo = null;
+                        }
                     }
-                    foreach (var i in InputDevices)
+                    lock (MidiInLock)
                     {
-                        DisconnectMidiInPort(i?.midiInputDevice);
-                        i.midiInputDevice = null;
-                        i.midiInputDeviceInfo = null;
+                        foreach (var i in InputDevices)
+                        {
+                            DisconnectMidiInPort(i?.midiInputDevice);
+                            i.midiInputDevice = null;
+                            i.midiInputDeviceInfo = null;
+                        }
                     }
                     if (MyLogger.ShouldILog) MyLogger.Log(TracingLevel.DEBUG, "MidiController:Dispose [Disposed]");
 

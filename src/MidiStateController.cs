@@ -108,11 +108,12 @@ namespace Midi
 						return;
 
 					// The file is written only if a message was stored since the last save. An
-					// idle period causes no write.
+					// idle period causes no write. The flag is cleared before the save, so a
+					// message stored during it is written next time.
 					if (statechanged)
 						{
-						DoSave();
 						statechanged = false;
+						DoSave();
 						}
 					}
 				}

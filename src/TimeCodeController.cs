@@ -28,7 +28,7 @@ namespace Midi
         }
 
         /// <summary>
-        /// The list is not locked, so lookups and adds from different threads can race.
+        /// Locked while it is searched or added to, since ports call in on their own threads.
         /// </summary>
         public List<TimeCodeData> times = new List<TimeCodeData>();
 
@@ -40,16 +40,19 @@ namespace Midi
         public TimeCodeData GetTimeData(string port)
         {
             // The first call for a port creates and stores its data, so this never returns null.
-            var d = times.Where(x => x.Port == port).FirstOrDefault();
-            if (d == null)
+            lock (times)
             {
-                d = new TimeCodeData()
+                var d = times.Where(x => x.Port == port).FirstOrDefault();
+                if (d == null)
                 {
-                    Port = port
-                };
-                times.Add(d);
+                    d = new TimeCodeData()
+                    {
+                        Port = port
+                    };
+                    times.Add(d);
+                }
+                return d;
             }
-            return d;
         }
 
         internal void ReceiveFullTimeCode(string port, byte[] data)

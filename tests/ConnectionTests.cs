@@ -44,6 +44,11 @@ namespace Midi.Tests
             Assert.Equal(new Rt.ControlChangeMessage((Channel)2, 7, 100), Assert.Single(end.Heard<Rt.ControlChangeMessage>()));
             Assert.Equal(new Rt.NoteOnMessage((Channel)0, (Key)60, 90), Assert.Single(end.Heard<Rt.NoteOnMessage>()));
             Assert.Equal(new byte[] { 0x7E, 0x7F, 0x09, 0x01 }, Assert.Single(end.HeardSysEx));
+
+            var sysEx = new Messages.SysExMessage("a", new List<byte> { 0x7E, 0x01 });
+            var same = new Messages.SysExMessage("b", new List<byte> { 0x7E, 0x01 });
+            Assert.True(sysEx.Equals(sysEx, same));
+            Assert.Equal(sysEx.GetHashCode(sysEx), sysEx.GetHashCode(same));
         }
 
         [Fact]

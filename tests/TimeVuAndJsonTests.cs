@@ -94,6 +94,9 @@ namespace Midi.Tests
 
             Assert.True(Wait.Until(() => { lock (levels) return levels.Count == 4; }));
             Assert.Equal((3, 0, false), levels[3]);
+
+            end.Output.Send(new Rt.NoteOnMessage((Channel)0, (Key)(16 + 6), 127));
+            lock (levels) Assert.Equal((6, 0, true), levels[4]);
         }
 
         public interface INamed { string Name { get; } }

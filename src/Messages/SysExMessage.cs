@@ -86,9 +86,11 @@ namespace Midi.Messages
             if (obj == null) return 0;
             var o = obj as SysExMessage;
             if (o == null) return 0;
-            // Combines the list's reference hash, not its content, so equal data in separate lists
-            // hashes differently.
-            return HashCode.Combine(o.MidiIn, o.Data);
+            // Combines the port and every byte, so messages that Equals matches hash alike.
+            HashCode hash = new HashCode();
+            hash.Add(o.MidiIn);
+            foreach (byte b in o.Data) hash.Add(b);
+            return hash.ToHashCode();
         }
         public SysExMessage Clone()
         {
