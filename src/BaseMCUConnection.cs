@@ -275,7 +275,7 @@ namespace Midi
             // Only six bits hold the character; anything under 32 becomes a space, so the
             // character is always printable.
             byte temp = (byte)(value & 0x3F);
-            if (temp < 32) temp = (byte)32;
+            if (temp < 32) temp = 32;
             string character = Tools.GetASCIIString(new List<byte>() { temp });
             if (StreamDeckLogger.MyLogger.ShouldILog) StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $"BaseMCUConn:ReceiveTimeCode [{ID} insertAt({insertAt}) character({character})]");
             // Digit positions count from the right in the message, so position 0 is stored at slot
@@ -416,8 +416,7 @@ namespace Midi
         public virtual MCUFader Get_Fader(int faderNr)
         {
             int position = MidiStateController.Instance.GetState_PitchBend(MidiIn, faderNr);
-            MCUFader fader = new MCUFader(faderNr, position, onSelectedTrack);
-            return fader;
+            return new MCUFader(faderNr, position, onSelectedTrack);
         }
 
         protected void ChannelPressureReceived(ChannelPressureMessage message, List<string> eventChain)

@@ -437,8 +437,7 @@ namespace Midi
         public int GetState_BPM()
         {
             // The result is used without a null check, so the time data for MidiIn must exist.
-            var res = TimeCodeController.Instance.GetTimeData(MidiIn);
-            return res.BPM;
+            return TimeCodeController.Instance.GetTimeData(MidiIn).BPM;
         }
 
         /// <summary>

@@ -104,20 +104,17 @@ namespace Midi
         {
             // Matches either direction, so a device is found whether the caller holds its input or
             // its output port name; the first match in list order wins.
-            MCUDeviceItem dev = Devices.FirstOrDefault(x => x.MidiIn == port || x.MidiOut == port);
-            return dev;
+            return Devices.FirstOrDefault(x => x.MidiIn == port || x.MidiOut == port);
         }
 
         public MCUDeviceItem GetMCUDevice(int deviceNr)
         {
-            MCUDeviceItem dev = Devices.FirstOrDefault(x => x.DeviceNr == deviceNr);
-            return dev;
+            return Devices.FirstOrDefault(x => x.DeviceNr == deviceNr);
         }
 
         public MCUDeviceItem GetMCUDevice(string midiIn)
         {
-            MCUDeviceItem dev = Devices.FirstOrDefault(x => x.MidiIn == midiIn);
-            return dev;
+            return Devices.FirstOrDefault(x => x.MidiIn == midiIn);
         }
 
         public bool IsMCUDevice(string midiIn)
@@ -129,8 +126,7 @@ namespace Midi
         {
             // The lowest-numbered device not flagged as extender counts as the main unit; null
             // when every device is an extender or the list is empty.
-            var dev = Devices.Where(x => !x.IsExtender).OrderBy(x => x.DeviceNr).FirstOrDefault();
-            return dev;
+            return Devices.Where(x => !x.IsExtender).OrderBy(x => x.DeviceNr).FirstOrDefault();
         }
         public MCUDeviceItem GetNextMCUDevice(int deviceNr)
         {

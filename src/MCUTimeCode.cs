@@ -56,7 +56,7 @@ namespace Midi
                     Line = Line.Remove(startInsertion, chars.Length).Insert(startInsertion, chars);
                 }
             }
-            catch (System.Exception exc)
+            catch (System.Exception)
             {
                 if (StreamDeckLogger.MyLogger.ShouldILog) StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $"MCUProtocolItem:SetTimeCode [Exception. Is this Midi port really a Mackie Control port?]");
             }

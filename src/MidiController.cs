@@ -9,7 +9,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices.JavaScript;
 using System.Threading;
 using StreamDeckLogger;
 
@@ -79,9 +78,9 @@ namespace Midi
         {
             instance = new MidiController();
             instance.Start();
-            var xxx = MidiStateController.Instance;
-            var yyy = MCUDeviceController.Instance;
-            var zzz = MCUProtocolController.Instance;
+            _ = MidiStateController.Instance;
+            _ = MCUDeviceController.Instance;
+            _ = MCUProtocolController.Instance;
         }
         #endregion
 
@@ -683,7 +682,6 @@ namespace Midi
         #region MIDI-In Event Handlers
         private void MidiIn_Nrpn(IMidiInputDevice sender, in RtMidi.Core.Messages.NrpnMessage msg)
         {
-            Channel ch = msg.Channel;
             int channel = (int)msg.Channel;
             int controller = msg.Parameter;
             int value = msg.Value;
@@ -724,7 +722,6 @@ namespace Midi
 
         private void MidiIn_PolyphonicKeyPressure(IMidiInputDevice sender, in RtMidi.Core.Messages.PolyphonicKeyPressureMessage msg)
         {
-            Channel ch = msg.Channel;
             int channel = (int)msg.Channel;
             int key = (int)msg.Key;
             int pressure = msg.Pressure;
@@ -738,7 +735,6 @@ namespace Midi
 
         private void MidiIn_PitchBend(IMidiInputDevice sender, in RtMidi.Core.Messages.PitchBendMessage msg)
         {
-            Channel ch = msg.Channel;
             int channel = (int)msg.Channel;
             int value = msg.Value;
             string port = sender.Name.Trim();
@@ -768,10 +764,8 @@ namespace Midi
 
         private void MidiIn_ControlChange(IMidiInputDevice sender, in RtMidi.Core.Messages.ControlChangeMessage msg)
         {
-            Channel ch = msg.Channel;
             int channel = (int)msg.Channel;
             int control = msg.Control;
-            ControlFunction func = msg.ControlFunction;
             int value = msg.Value;
             string port = sender.Name.Trim();
             List<string> eventChain = new List<string> { MidiControllerID };
@@ -816,7 +810,6 @@ namespace Midi
 
         private void MidiIn_ProgramChange(IMidiInputDevice sender, in RtMidi.Core.Messages.ProgramChangeMessage msg)
         {
-            Channel ch = msg.Channel;
             int channel = (int)msg.Channel;
             int program = msg.Program;
             string port = sender.Name.Trim();
@@ -829,7 +822,6 @@ namespace Midi
 
         private void MidiIn_NoteOff(IMidiInputDevice sender, in RtMidi.Core.Messages.NoteOffMessage msg)
         {
-            Channel ch = msg.Channel;
             int channel = (int)msg.Channel;
             int note = (int)msg.Key;
             int velocity = msg.Velocity;
@@ -843,7 +835,6 @@ namespace Midi
 
         private void MidiIn_NoteOn(IMidiInputDevice sender, in RtMidi.Core.Messages.NoteOnMessage msg)
         {
-            Channel ch = msg.Channel;
             int channel = (int)msg.Channel;
             int note = (int)msg.Key;
             int velocity = msg.Velocity;
@@ -954,8 +945,6 @@ namespace Midi
         /// </summary>
         public bool isInternal(string port)
         {
-            if (string.IsNullOrWhiteSpace(port))
-            { }
             if (port?.StartsWith(InternalPortPrefix) ?? false)
                 return true;
             return false;
@@ -994,8 +983,7 @@ namespace Midi
                     IMidiOutputDevice port = ConnectedMidiOutPort(message.MidiOut);
                     if (port != null)
                     {
-                        var xxx = message.ToRtMidi();
-                        retVal = port.Send(ref xxx);
+                        retVal = port.Send(message.ToRtMidi());
                         if (retVal)
                         {
                             if (MyLogger.ShouldILog) MyLogger.Log(TracingLevel.DEBUG, $"MidiController:Send_ControlChange [{contextID} message successfully sent: {message}]");
@@ -1037,8 +1025,7 @@ namespace Midi
                     IMidiOutputDevice port = ConnectedMidiOutPort(message.MidiOut);
                     if (port != null)
                     {
-                        var xxx = message.ToRtMidi();
-                        retVal = port.Send(ref xxx);
+                        retVal = port.Send(message.ToRtMidi());
                         if (retVal)
                         {
                             if (MyLogger.ShouldILog) MyLogger.Log(TracingLevel.DEBUG, $"MidiController:Send_NRPN [{contextID} message successfully sent: {message}]");
@@ -1080,8 +1067,7 @@ namespace Midi
                     IMidiOutputDevice port = ConnectedMidiOutPort(message.MidiOut);
                     if (port != null)
                     {
-                        var xxx = message.ToRtMidi();
-                        retVal = port.Send(ref xxx);
+                        retVal = port.Send(message.ToRtMidi());
                         if (retVal)
                         {
                             if (MyLogger.ShouldILog) MyLogger.Log(TracingLevel.DEBUG, $"MidiController:Send_ProgramChange [{contextID} message successfully sent: {message}]");
@@ -1124,8 +1110,7 @@ namespace Midi
                     IMidiOutputDevice port = ConnectedMidiOutPort(message.MidiOut);
                     if (port != null)
                     {
-                        var xxx = message.ToRtMidi();
-                        retVal = port.Send(ref xxx);
+                        retVal = port.Send(message.ToRtMidi());
                         if (retVal)
                         {
                             if (MyLogger.ShouldILog) MyLogger.Log(TracingLevel.DEBUG, $"MidiController:Send_ProgramChange [{contextID} message successfully sent: {message}]");
@@ -1171,8 +1156,7 @@ namespace Midi
                     IMidiOutputDevice port = ConnectedMidiOutPort(message.MidiOut);
                     if (port != null)
                     {
-                        var xxx = message.ToRtMidi();
-                        retVal = port.Send(ref xxx);
+                        retVal = port.Send(message.ToRtMidi());
                         if (retVal)
                         {
                             if (MyLogger.ShouldILog) MyLogger.Log(TracingLevel.DEBUG, $"MidiController:Send_NoteOn [{contextID} message successfully sent: {message}]");
@@ -1222,8 +1206,7 @@ namespace Midi
                     IMidiOutputDevice port = ConnectedMidiOutPort(message.MidiOut);
                     if (port != null)
                     {
-                        var xxx = message.ToRtMidi();
-                        retVal = port.Send(ref xxx);
+                        retVal = port.Send(message.ToRtMidi());
                         // State is recorded and the sent event raised only when the send succeeded
                         // and saveState is true.
                         if (retVal && saveState)
@@ -1267,8 +1250,7 @@ namespace Midi
                     IMidiOutputDevice port = ConnectedMidiOutPort(message.MidiOut);
                     if (port != null)
                     {
-                        var xxx = message.ToRtMidi();
-                        retVal = port.Send(ref xxx);
+                        retVal = port.Send(message.ToRtMidi());
                         if (retVal)
                         {
                             if (MyLogger.ShouldILog) MyLogger.Log(TracingLevel.DEBUG, $"MidiController:Send_SysEx [{contextID} message successfully sent: {message}]");
@@ -1312,8 +1294,7 @@ namespace Midi
                     IMidiOutputDevice port = ConnectedMidiOutPort(message.MidiOut);
                     if (port != null)
                     {
-                        var xxx = message.ToRtMidi();
-                        retVal = port.Send(ref xxx);
+                        retVal = port.Send(message.ToRtMidi());
                         if (retVal)
                         {
                             if (MyLogger.ShouldILog) MyLogger.Log(TracingLevel.DEBUG, $"MidiController:Send_PitchBend [{contextID} message successfully sent: {message}]");

@@ -186,7 +186,6 @@ namespace Midi
 
 		internal string GetJson(MidiState state)
 			{
-			JsonSerializer serializer = new JsonSerializer();
 			StringBuilder builder = new StringBuilder();
 
 			builder.Append("{");
@@ -386,10 +385,10 @@ namespace Midi
 				bool changed = false;
 				// A stored entry whose type does not match the cast throws an exception, which the
 				// empty catch ignores, leaving the previous state untouched.
-				if (message is ControlChangeMessage && ((ControlChangeMessage)message).Value != state.Message.Value)
+				if (message is ControlChangeMessage && message.Value != state.Message.Value)
 					changed = true;
 				else
-				if (message is NRPNMessage && ((NRPNMessage)message).Value != state.Message.Value)
+				if (message is NRPNMessage && message.Value != state.Message.Value)
 					changed = true;
 				else
 				if (message is ProgramChangeMessage && ((ProgramChangeMessage)message).Program != ((ProgramChangeMessage)state.Message).Program)
@@ -398,11 +397,11 @@ namespace Midi
 					changed = true;
 				else if (message is NoteOffMessage && ((NoteOffMessage)message).Velocity != ((NoteOffMessage)state.Message).Velocity)
 					changed = true;
-				else if (message is PitchBendMessage && ((PitchBendMessage)message).Value != state.Message.Value)
+				else if (message is PitchBendMessage && message.Value != state.Message.Value)
 					changed = true;
-				else if (message is ChannelPressureMessage && ((ChannelPressureMessage)message).Value != state.Message.Value)
+				else if (message is ChannelPressureMessage && message.Value != state.Message.Value)
 					changed = true;
-				else if (message is PolyphonicKeyPressureMessage && ((PolyphonicKeyPressureMessage)message).Value != state.Message.Value)
+				else if (message is PolyphonicKeyPressureMessage && message.Value != state.Message.Value)
 					changed = true;
 
 				if (changed)

@@ -28,8 +28,7 @@ namespace Midi
 
         public static string GetHexString(List<byte> message)
         {
-            string ret =  BitConverter.ToString(message.ToArray());
-            return ret;
+            return BitConverter.ToString(message.ToArray());
         }
 
         public static bool GetSysexWithoutHeader(List<byte> message, out List<byte> result)

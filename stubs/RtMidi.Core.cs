@@ -243,17 +243,11 @@ namespace RtMidi.Core.Enums
 
     /// <summary>Note number, 0 to 127.</summary>
     public enum Key { }
-
-    /// <summary>Controller number, 0 to 127.</summary>
-    public enum ControlFunction { }
 }
 
 namespace RtMidi.Core.Messages
 {
-    public readonly record struct ControlChangeMessage(Channel Channel, int Control, int Value)
-    {
-        public ControlFunction ControlFunction => (ControlFunction)Control;
-    }
+    public readonly record struct ControlChangeMessage(Channel Channel, int Control, int Value);
 
     public readonly record struct NoteOnMessage(Channel Channel, Key Key, int Velocity);
 
