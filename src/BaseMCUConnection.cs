@@ -65,7 +65,7 @@ namespace Midi
         /// </summary>
         protected string AssignmentLine = "  ";
 
-        private List<MCUVU> vUDatas = new List<MCUVU>();
+        private List<MCUVU> vuDatas = new List<MCUVU>();
 
         private object VULock = new Object();
 
@@ -186,8 +186,8 @@ namespace Midi
             MidiController.Instance.NoteOffSentEvent += new MidiController.MidiSent_NoteOff(NoteOffSent);
             MidiController.Instance.SysExSentEvent += new MidiController.MidiSent_SysEx(SysExSent);
             MidiController.Instance.PitchBendSentEvent += new MidiController.MidiSent_PitchBend(PitchBendSent);
-            MidiController.Instance.PortExistenceChangedEvent += new MidiController.PortChanged(PortexistenceChanged);
-            MidiController.Instance.PortConnectedEvent += new MidiController.PortChanged(PortexistenceChanged);
+            MidiController.Instance.PortExistenceChangedEvent += new MidiController.PortChanged(PortExistenceChanged);
+            MidiController.Instance.PortConnectedEvent += new MidiController.PortChanged(PortExistenceChanged);
             MCUProtocolController.Instance.LCDChangedEvent += new MCUProtocolController.LCDChanged(Instance_LCDChangedEvent);
             MCUProtocolController.Instance.TimeCodeChangedEvent += new MCUProtocolController.TimeCodeChanged(TimeCodeChangedEvent);
         }
@@ -210,13 +210,13 @@ namespace Midi
             MidiController.Instance.NoteOffSentEvent -= new MidiController.MidiSent_NoteOff(NoteOffSent);
             MidiController.Instance.SysExSentEvent -= new MidiController.MidiSent_SysEx(SysExSent);
             MidiController.Instance.PitchBendSentEvent -= new MidiController.MidiSent_PitchBend(PitchBendSent);
-            MidiController.Instance.PortExistenceChangedEvent -= new MidiController.PortChanged(PortexistenceChanged);
-            MidiController.Instance.PortConnectedEvent -= new MidiController.PortChanged(PortexistenceChanged);
+            MidiController.Instance.PortExistenceChangedEvent -= new MidiController.PortChanged(PortExistenceChanged);
+            MidiController.Instance.PortConnectedEvent -= new MidiController.PortChanged(PortExistenceChanged);
             MCUProtocolController.Instance.LCDChangedEvent -= new MCUProtocolController.LCDChanged(Instance_LCDChangedEvent);
             MCUProtocolController.Instance.TimeCodeChangedEvent -= new MCUProtocolController.TimeCodeChanged(TimeCodeChangedEvent);
         }
 
-        protected void PortexistenceChanged(string port, bool isInput, bool portExists)
+        protected void PortExistenceChanged(string port, bool isInput, bool portExists)
         {
             // Changes of either port are forwarded, since IsConnected needs both.
             if (port != MidiIn && port != MidiOut) return;
@@ -438,21 +438,21 @@ namespace Midi
             // stay under this lock.
             lock (VULock)
             {
-                MCUVU? vU = vUDatas.FirstOrDefault(x => x.Track == message.Track);
-                if (vU == null)
+                MCUVU? vu = vuDatas.FirstOrDefault(x => x.Track == message.Track);
+                if (vu == null)
                 {
                     // OldVUValue of -1 makes sure the first level seen for a track always differs
                     // and is raised.
-                    vU = new MCUVU() { Track = message.Track, VUValue = message.VU, OldVUValue = -1 };
-                    vU.TimerElapsedEvent += VUTimer_Elapsed;
-                    vUDatas.Add(vU);
+                    vu = new MCUVU() { Track = message.Track, VUValue = message.VU, OldVUValue = -1 };
+                    vu.TimerElapsedEvent += VUTimer_Elapsed;
+                    vuDatas.Add(vu);
                 }
                 else
                 {
-                    vU.OldVUValue = vU.VUValue;
-                    vU.VUValue = message.VU;
+                    vu.OldVUValue = vu.VUValue;
+                    vu.VUValue = message.VU;
                 }
-                return vU;
+                return vu;
             }
         }
 
@@ -461,7 +461,7 @@ namespace Midi
             MCUVU vu = null;
             lock (VULock)
             {
-                vu = vUDatas.FirstOrDefault(x => x.Track == track);
+                vu = vuDatas.FirstOrDefault(x => x.Track == track);
             }
             // The event is raised outside the lock so handlers cannot deadlock with incoming meter
             // data.
@@ -478,7 +478,7 @@ namespace Midi
             MCUVU vu = null;
             lock (VULock)
             {
-                vu = vUDatas.FirstOrDefault(x => x.Track == track);
+                vu = vuDatas.FirstOrDefault(x => x.Track == track);
             }
             if (vu != null)
             {
@@ -496,7 +496,7 @@ namespace Midi
         {
             lock (VULock)
             {
-                foreach (MCUVU vu in vUDatas)
+                foreach (MCUVU vu in vuDatas)
                 {
                     vu.TimerElapsedEvent -= VUTimer_Elapsed;
                     vu.faderTimer?.Dispose();

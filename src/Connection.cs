@@ -181,13 +181,13 @@ namespace Midi
 
                 // Only cc 128-159 gives pairs 0-31 and 32-63. The value is not clamped, so
                 // anything above 16383 makes a coarse half above 127.
-                ControlChangeMessage controlChangeMessage = new ControlChangeMessage(senderID, channel, cc - 128, high, MidiIn, MidiOut);
-                ControlChangeMessage controlChangeMessage1 = new ControlChangeMessage(senderID, channel, cc - 128 + 32, low, MidiIn, MidiOut);
+                ControlChangeMessage highMessage = new ControlChangeMessage(senderID, channel, cc - 128, high, MidiIn, MidiOut);
+                ControlChangeMessage lowMessage = new ControlChangeMessage(senderID, channel, cc - 128 + 32, low, MidiIn, MidiOut);
 
                 // Both halves are always sent, because the OR assignment does not short-circuit.
                 // The method returns true if at least one of the two sends succeeded.
-                bool ret = MidiController.Instance.Send_ControlChange(senderID, controlChangeMessage, eventChain ?? new List<string>());
-                ret |= MidiController.Instance.Send_ControlChange(senderID, controlChangeMessage1, eventChain ?? new List<string>());
+                bool ret = MidiController.Instance.Send_ControlChange(senderID, highMessage, eventChain ?? new List<string>());
+                ret |= MidiController.Instance.Send_ControlChange(senderID, lowMessage, eventChain ?? new List<string>());
                 return ret;
             }
         }
@@ -397,10 +397,9 @@ namespace Midi
             {
                 // This reverses the send split: the value stored on cc - 128 is multiplied by 128
                 // and added to the value stored on cc - 96. For example, 7 and 104 give 1000.
-                int lowValue = MidiStateController.Instance.GetState_ControlChange(MidiIn, channel, cc - 128);
-                int highValue = MidiStateController.Instance.GetState_ControlChange(MidiIn, channel, cc - 128 + 32);
-                int value = highValue + (lowValue * 128);
-                return value;
+                int highValue = MidiStateController.Instance.GetState_ControlChange(MidiIn, channel, cc - 128);
+                int lowValue = MidiStateController.Instance.GetState_ControlChange(MidiIn, channel, cc - 128 + 32);
+                return lowValue + (highValue * 128);
             }
         }
 
@@ -509,8 +508,8 @@ namespace Midi
             MidiController.Instance.PolyphonicKeyPressureSentEvent += PolyphonicKeyPressureSent;
 
             //State change
-            MidiController.Instance.PortExistenceChangedEvent += PortexistenceChanged;
-            MidiController.Instance.PortConnectedEvent += PortexistenceChanged;
+            MidiController.Instance.PortExistenceChangedEvent += PortExistenceChanged;
+            MidiController.Instance.PortConnectedEvent += PortExistenceChanged;
         }
 
         /// <summary>
@@ -547,11 +546,11 @@ namespace Midi
             MidiController.Instance.PolyphonicKeyPressureSentEvent -= PolyphonicKeyPressureSent;
 
             //State change
-            MidiController.Instance.PortExistenceChangedEvent -= PortexistenceChanged;
-            MidiController.Instance.PortConnectedEvent -= PortexistenceChanged;
+            MidiController.Instance.PortExistenceChangedEvent -= PortExistenceChanged;
+            MidiController.Instance.PortConnectedEvent -= PortExistenceChanged;
         }
 
-        private void PortexistenceChanged(string port, bool isInput, bool portExists)
+        private void PortExistenceChanged(string port, bool isInput, bool portExists)
         {
             MidiPorts_StateChangedEvent?.Invoke(port, isInput, portExists);
         }

@@ -345,7 +345,7 @@ namespace Midi
             }
         }
 
-        private void SaveLCDState(string midiIn, int offset, string newStriptContent)
+        private void SaveLCDState(string midiIn, int offset, string newStripContent)
         {
             // One LCDItem per input port, created on the first LCD message.
             LCDItem? item = LCDItems.FirstOrDefault(x => x.MidiIn == midiIn);
@@ -359,7 +359,7 @@ namespace Midi
             // String.Remove throws ArgumentOutOfRangeException unless offset plus the content
             // length fits inside the current line, so the device's offset must stay within the
             // line that MCULCD holds.
-            item.LCD.Line = item.LCD.Line.Remove(offset, newStriptContent.Length).Insert(offset, newStriptContent);
+            item.LCD.Line = item.LCD.Line.Remove(offset, newStripContent.Length).Insert(offset, newStripContent);
         }
 
         /// <summary>

@@ -430,10 +430,10 @@ namespace Midi
                             // A context is attached to at most one input port. Re-attaching to the
                             // same port is a no-op, and attaching elsewhere first detaches it from
                             // the old port.
-                            var xxx = InputDevices.Where(i => i.contextId.Contains(contextID)).FirstOrDefault();
-                            if (xxx == d)
+                            var attachedDevice = InputDevices.Where(i => i.contextId.Contains(contextID)).FirstOrDefault();
+                            if (attachedDevice == d)
                                 return;
-                            if (xxx != null)
+                            if (attachedDevice != null)
                                 DetachFromMidiInput(contextID, port);
                         }
                         d.contextId.Add(contextID);
@@ -521,11 +521,11 @@ namespace Midi
                         {
                             // Same one-port-per-context rule as for inputs. The old port is passed
                             // on so the detach log names the port being left.
-                            var xxx = OutputDevices.Where(i => i.contextId.Contains(contextID)).FirstOrDefault();
-                            if (xxx == d)
+                            var attachedDevice = OutputDevices.Where(i => i.contextId.Contains(contextID)).FirstOrDefault();
+                            if (attachedDevice == d)
                                 return;
-                            if (xxx != null)
-                                DetachFromMidiOutput(contextID, xxx.port);
+                            if (attachedDevice != null)
+                                DetachFromMidiOutput(contextID, attachedDevice.port);
                         }
                         d.contextId.Add(contextID);
                         if (MyLogger.ShouldILog) MyLogger.Log(TracingLevel.DEBUG, $"MidiController:AttachToMidiOutput [{contextID} attached to OutPort({port})]");

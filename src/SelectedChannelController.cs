@@ -50,7 +50,7 @@ namespace Midi
 
         private int KnownVpotValue = -1;
         private int KnownFaderLevel = -1;
-        private MCUVU vUData = new MCUVU();
+        private MCUVU vuData = new MCUVU();
         private List<SwitchData> switchDatas = new List<SwitchData>();
         private Thread? ChannelChangeThread = null;
         private int ChannelChangeDelay = 25;
@@ -155,12 +155,12 @@ namespace Midi
             // step at 0x3F. For example, a step of 5 sends 0x45.
             int value = isClockwise ? (stepSize) : (0x40 | Math.Min(stepSize, 0x3F));
             // Vpot controllers are 16 | track, so track 3 sends controller 19.
-            int track = 16 | SelectedTrack.Value;
+            int control = 16 | SelectedTrack.Value;
 
             // Only track 9 gives 25 here, and that value is sent as controller 60 instead.
-            if (track == 25)
-                track = 60;
-            Messages.ControlChangeMessage message = new Messages.ControlChangeMessage(ID, 0, track, value, SelectedMidiIn, SelectedMidiOut);
+            if (control == 25)
+                control = 60;
+            Messages.ControlChangeMessage message = new Messages.ControlChangeMessage(ID, 0, control, value, SelectedMidiIn, SelectedMidiOut);
             return MidiController.Instance.Send_ControlChange(ID, message, new List<string>());
         }
 
@@ -214,12 +214,12 @@ namespace Midi
             if (message.Track != SelectedTrack || message.MidiIn != SelectedMidiIn)
                 return;
 
-            if (message.VU == vUData.VUValue)
+            if (message.VU == vuData.VUValue)
                 return;
 
             // The previous value is kept in OldVUValue before the new meter level is stored.
-            vUData.OldVUValue = vUData.VUValue;
-            vUData.VUValue = message.VU;
+            vuData.OldVUValue = vuData.VUValue;
+            vuData.VUValue = message.VU;
             eventChain.Add(Guid.NewGuid().ToString("N"));
 
             SelectedVUReceivedEvent?.Invoke(message, eventChain);
@@ -231,10 +231,10 @@ namespace Midi
                 return new MCUVU();
 
             // A value of 0x7F on note track + 16 zeroes the reported meter level.
-            bool anyLimit = MidiStateController.Instance.GetState_Note(SelectedMidiIn, 0, SelectedTrack.Value + 16) == 0x7F;
-            if (anyLimit)
-                vUData.VUValue = 0;
-            return vUData;
+            bool isMuted = MidiStateController.Instance.GetState_Note(SelectedMidiIn, 0, SelectedTrack.Value + 16) == 0x7F;
+            if (isMuted)
+                vuData.VUValue = 0;
+            return vuData;
         }
         #endregion
 
@@ -454,7 +454,7 @@ namespace Midi
                 selectedDeviceNr = deviceNr;
                 // Cached VU, vpot and fader values belong to the old channel. They are reset so the
                 // first value from the new channel is not dropped as a duplicate.
-                vUData = new MCUVU();
+                vuData = new MCUVU();
                 KnownVpotValue = -1;
                 KnownFaderLevel = -1;
 

@@ -97,10 +97,10 @@ namespace Midi
                     // BPM, guard against division by zero
                     if (mean != 0)
                     {
-                        // This is milliseconds per beat, not beats per second. For example, a
-                        // 20.83 ms interval gives 500 ms per beat, and 60000/500 gives 120 BPM.
-                        double bps = 24 * mean;
-                        nextBPM = Convert.ToInt32(Math.Round(1000 * 60.0 / bps));
+                        // For example, a 20.83 ms interval gives 500 ms per beat, and 60000/500
+                        // gives 120 BPM.
+                        double msPerBeat = 24 * mean;
+                        nextBPM = Convert.ToInt32(Math.Round(1000 * 60.0 / msPerBeat));
                     }
                     
                     if (MyLogger.ShouldILogLevel2) MyLogger.Log(BarRaider.SdTools.TracingLevel.DEBUG, $"TimeCodeData:MidiClockReceived [BPM calculated totalCount=({totalCount}), mean=({mean}), BPM=({nextBPM}), port ({Port})]");
@@ -111,9 +111,9 @@ namespace Midi
                 Pulses.Add(new PulseData() { ReceivedAt = DateTime.Now, ClockMessageType = msg.ClockMessageType });
                 while (Pulses.Count > savedPulses) Pulses.RemoveAt(0);       // save max of 50 pulses.
 
-                bool retu = !(nextBPM == BPM);                      // did we change anything, if not no need to display this
+                bool changed = !(nextBPM == BPM);                   // did we change anything, if not no need to display this
                 BPM = nextBPM;
-                return retu;
+                return changed;
             }
             else
             {

@@ -69,7 +69,7 @@ namespace Midi
         {
             // Null, blank and non-numeric input all return 0, so 0 also stands for invalid.
             if (string.IsNullOrWhiteSpace(value)) return 0;
-            if (int.TryParse(value, out int retu)) return retu;
+            if (int.TryParse(value, out int result)) return result;
             return 0;
         }
     }

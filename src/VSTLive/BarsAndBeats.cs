@@ -10,6 +10,6 @@ namespace Midi.VSTLive
         public int Bars { get; set; }
         public int Beats { get; set; }
         public int Sixteenth { get; set; }
-        public int tTcks{ get; set; }
+        public int Ticks { get; set; }
     }
 }
