@@ -171,8 +171,8 @@ namespace Midi
                     case 0x13: // Version/firmware request
                         ReceiveFirmwareRequest(item, messageWithoutHeader);
                         break;
-                    case 0x1A: // Something
-                        ReceiveSomeRequest(item, messageWithoutHeader);
+                    case 0x1A: // Serial number request
+                        ReceiveSerialNumberRequest(item, messageWithoutHeader);
                         break;
                     case 0x20:
                     case 0x21:
@@ -214,13 +214,13 @@ namespace Midi
             SendHostConnectQuery(item);
 
         }
-        private void ReceiveSomeRequest(MCUDeviceItem item, List<byte> messageWithoutHeader)
+        private void ReceiveSerialNumberRequest(MCUDeviceItem item, List<byte> messageWithoutHeader)
         {
-            if (StreamDeckLogger.MyLogger.ShouldILog) StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, "MCUProtocolCtrl:ReceiveSomeRequest [" + Tools.GetHexString(messageWithoutHeader) + "]");
-            SendSomeResponse(item);
+            if (StreamDeckLogger.MyLogger.ShouldILog) StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, "MCUProtocolCtrl:ReceiveSerialNumberRequest [" + Tools.GetHexString(messageWithoutHeader) + "]");
+            SendEmptySerialNumberResponse(item);
         }
 
-        private void SendSomeResponse(MCUDeviceItem item)
+        private void SendEmptySerialNumberResponse(MCUDeviceItem item)
         {
             // Starts from the device's own header, so extenders are answered with the extender
             // header.
