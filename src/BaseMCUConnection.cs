@@ -3,6 +3,7 @@ using Midi.Messages;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using static Midi.MCUProtocolItem;
 
 namespace Midi
 {
@@ -345,9 +346,9 @@ namespace Midi
             SwitchReceivedEvent?.Invoke(s);
 
             // receive VU IsMuted
-            if (message.Key >= 16 && message.Key <= 23)
+            if (message.Key >= (int)eSwitchID.Mute_Ch1 && message.Key <= (int)eSwitchID.Mute_Ch8)
             {
-                VUReceivedEvent?.Invoke(Get_VU(message.Key - 16));
+                VUReceivedEvent?.Invoke(Get_VU(message.Key - (int)eSwitchID.Mute_Ch1));
             }
         }
 
@@ -375,7 +376,7 @@ namespace Midi
 
         public virtual bool GetState_Mute(int track = 0)
         {
-            return MidiStateController.Instance.GetState_Mute(MidiIn, 0, track + 16);
+            return MidiStateController.Instance.GetState_Mute(MidiIn, 0, track + (int)eSwitchID.Mute_Ch1);
         }
 
         protected void ProgramChangeReceived(ProgramChangeMessage message, List<string> eventChain)
@@ -483,13 +484,13 @@ namespace Midi
             if (vu != null)
             {
                 // 0x7F in the stored note state for key track + 16 means the track's mute is on.
-                vu.IsMuted = MidiStateController.Instance.GetState_Note(MidiIn, 0, track + 16) == 0x7F;
+                vu.IsMuted = MidiStateController.Instance.GetState_Note(MidiIn, 0, track + (int)eSwitchID.Mute_Ch1) == 0x7F;
                 return vu;
 
             }
             // A track with no meter data yet returns a blank meter of that track and its mute
             // state, never null.
-            return new MCUVU() { Track = track, IsMuted = MidiStateController.Instance.GetState_Note(MidiIn, 0, track + 16) == 0x7F };
+            return new MCUVU() { Track = track, IsMuted = MidiStateController.Instance.GetState_Note(MidiIn, 0, track + (int)eSwitchID.Mute_Ch1) == 0x7F };
         }
 
         protected void DisposeVU()

@@ -5,6 +5,7 @@ using BarRaider.SdTools;
 using System.Linq;
 using System.Diagnostics;
 using System.Threading;
+using static Midi.MCUProtocolItem;
 
 namespace Midi
 {
@@ -231,7 +232,7 @@ namespace Midi
                 return new MCUVU();
 
             // A value of 0x7F on note track + 16 zeroes the reported meter level.
-            bool isMuted = MidiStateController.Instance.GetState_Note(SelectedMidiIn, 0, SelectedTrack.Value + 16) == 0x7F;
+            bool isMuted = MidiStateController.Instance.GetState_Note(SelectedMidiIn, 0, SelectedTrack.Value + (int)eSwitchID.Mute_Ch1) == 0x7F;
             if (isMuted)
                 vuData.VUValue = 0;
             return vuData;
@@ -271,19 +272,18 @@ namespace Midi
                 return new MCUSwitch();
 
             int reference = switchReference;
-            // 119 maps to the strip's own note, and 120, 121, 125 and 123 map to offsets 8, 16, 24
-            // and 104 from the track. Any other reference is sent as it is. For example, 121 on
-            // track 2 gives note 18.
-            if (switchReference == 119)
+            // Each Selected code maps to the same switch on the selected strip. Any other reference
+            // is sent as it is. For example, Mute_Selected on track 2 gives note 18, Mute_Ch3.
+            if (switchReference == (int)eSwitchID.Rec_Selected)
                 reference = SelectedTrack.Value;
-            if (switchReference == 120)
-                reference = SelectedTrack.Value + 8;
-            else if (switchReference == 121)
-                reference = SelectedTrack.Value + 16;
-            else if (switchReference == 125)
-                reference = SelectedTrack.Value + 24;
-            else if (switchReference == 123)
-                reference = SelectedTrack.Value + 104;
+            if (switchReference == (int)eSwitchID.Solo_Selected)
+                reference = SelectedTrack.Value + (int)eSwitchID.Solo_Ch1;
+            else if (switchReference == (int)eSwitchID.Mute_Selected)
+                reference = SelectedTrack.Value + (int)eSwitchID.Mute_Ch1;
+            else if (switchReference == (int)eSwitchID.Sel_Selected)
+                reference = SelectedTrack.Value + (int)eSwitchID.Select_Ch1;
+            else if (switchReference == (int)eSwitchID.FaderTouch_Selected)
+                reference = SelectedTrack.Value + (int)eSwitchID.FaderTouch_Ch1;
 
             return new MCUSwitch(switchReference, MidiStateController.Instance.GetState_Note(SelectedMidiIn, 0, reference), true);
         }
@@ -295,16 +295,16 @@ namespace Midi
 
             // Same reference mapping as Get_Switch, so reading and writing refer to the same note.
             int reference = switchReference;
-            if (switchReference == 119)
+            if (switchReference == (int)eSwitchID.Rec_Selected)
                 reference = SelectedTrack.Value;
-            if (switchReference == 120)
-                reference = SelectedTrack.Value + 8;
-            else if (switchReference == 121)
-                reference = SelectedTrack.Value + 16;
-            else if (switchReference == 125)
-                reference = SelectedTrack.Value + 24;
-            else if (switchReference == 123)
-                reference = SelectedTrack.Value + 104;
+            if (switchReference == (int)eSwitchID.Solo_Selected)
+                reference = SelectedTrack.Value + (int)eSwitchID.Solo_Ch1;
+            else if (switchReference == (int)eSwitchID.Mute_Selected)
+                reference = SelectedTrack.Value + (int)eSwitchID.Mute_Ch1;
+            else if (switchReference == (int)eSwitchID.Sel_Selected)
+                reference = SelectedTrack.Value + (int)eSwitchID.Select_Ch1;
+            else if (switchReference == (int)eSwitchID.FaderTouch_Selected)
+                reference = SelectedTrack.Value + (int)eSwitchID.FaderTouch_Ch1;
             Messages.NoteOnMessage message = new Messages.NoteOnMessage(
                                                                         contextID,
                                                                         0,
@@ -332,7 +332,7 @@ namespace Midi
             #region Selected Track Select
             // Notes 24 to 31 are the select buttons of strips 0 to 7 on one device, so the track
             // is Key - 24. For example, key 27 selects track 3.
-            if (message.Key >= 24 && message.Key <= 31)
+            if (message.Key >= (int)eSwitchID.Select_Ch1 && message.Key <= (int)eSwitchID.Select_Ch8)
             {
                 // A repeated press or release state for the same key and port is ignored, so
                 // echoed notes do not re-announce the selection.
@@ -348,7 +348,7 @@ namespace Midi
                 {
                     if (StreamDeckLogger.MyLogger.ShouldILogLevel2)
                         StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $"SelChanCtrl:NoteOnReceived [Selected Track Switch: {message}]");
-                    int track = message.Key - 24;
+                    int track = message.Key - (int)eSwitchID.Select_Ch1;
 
                     // Velocity 0 is a release and reports a null track. Any velocity above 0
                     // selects the strip.
@@ -361,7 +361,7 @@ namespace Midi
             #region Selected Track Other Switches
             // Keys 0 to 39 fall in five rows of eight, so Key % 8 is the strip index. Only notes
             // for the selected strip on the selected port are forwarded.
-            if (message.MidiIn == SelectedMidiIn && message.Key <= 39 && message.Key % 8 == SelectedTrack)
+            if (message.MidiIn == SelectedMidiIn && message.Key <= (int)eSwitchID.VSelect_Ch8 && message.Key % 8 == SelectedTrack)
             {
                 if (SwitchDataAlreadyKnown(message.Key, message.Velocity, message.MidiIn))
                     return;
@@ -426,7 +426,7 @@ namespace Midi
                 return false;
             }
 
-            int track = key - 24;
+            int track = key - (int)eSwitchID.Select_Ch1;
             if (track == SelectedTrack && midiIn == SelectedMidiIn)
             {
                 if (StreamDeckLogger.MyLogger.ShouldILogLevel2)
@@ -571,7 +571,7 @@ namespace Midi
                 StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $"SelChanCtrl:KeyPressed_SelPlus [{contextID}, Sending Switch On/Off for device ({selectedDevice?.DeviceNr}), track ({selected})]");
             // The select note 24 + track is pressed and released on the target device. The
             // resulting note on then updates the selection through Received_NoteOn.
-            int send = 24 + selected;
+            int send = (int)eSwitchID.Select_Ch1 + selected;
             isOk &= MidiController.Instance.Send_NoteOn(contextID, new Midi.Messages.NoteOnMessage(contextID, 0, send, 0x7F, selectedDevice?.MidiIn, selectedDevice?.MidiOut), new List<string>(), false);
             isOk &= MidiController.Instance.Send_NoteOn(contextID, new Midi.Messages.NoteOnMessage(contextID, 0, send, 0x00, selectedDevice?.MidiIn, selectedDevice?.MidiOut), new List<string>(), false);
             return isOk;
@@ -621,7 +621,7 @@ namespace Midi
 
             if (StreamDeckLogger.MyLogger.ShouldILogLevel2)
                 StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $"SelChanCtrl:KeyPressed_SelMinus [{contextID}, Sending Switch On/Off for device ({selectedDevice?.DeviceNr}), track ({selectedTrack})]");
-            int send = 24 + selectedTrack.Value;
+            int send = (int)eSwitchID.Select_Ch1 + selectedTrack.Value;
             isOk &= MidiController.Instance.Send_NoteOn(contextID, new Midi.Messages.NoteOnMessage(contextID, 0, send, 0x7F, selectedDevice?.MidiIn, selectedDevice?.MidiOut), new List<string>(), false);
             isOk &= MidiController.Instance.Send_NoteOn(contextID, new Midi.Messages.NoteOnMessage(contextID, 0, send, 0x00, selectedDevice?.MidiIn, selectedDevice?.MidiOut), new List<string>(), false);
             return isOk;
@@ -633,7 +633,7 @@ namespace Midi
             if (SelectedTrack != null && SelectedDeviceNr != null)
             {
                 // Re-sends the select note for the current strip on its own device.
-                int send = 24 + SelectedTrack.Value;
+                int send = (int)eSwitchID.Select_Ch1 + SelectedTrack.Value;
                 MCUDeviceItem? selectedDevice = MCUDeviceController.Instance.GetMCUDevice(SelectedDeviceNr.Value);
                 if (selectedDevice != null)
                 {

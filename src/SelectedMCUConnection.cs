@@ -4,6 +4,7 @@ using RtMidi.Core.Enums;
 using RtMidi.Core.Messages;
 using StreamDeckLogger;
 using System.Collections.Generic;
+using static Midi.MCUProtocolItem;
 
 namespace Midi
 {
@@ -149,7 +150,7 @@ namespace Midi
 		/// </summary>
 		public override bool GetState_Mute(int track = 0)
 		{
-			return MidiStateController.Instance.GetState_Mute(MidiIn, 0, SelectedTrack + 16);
+			return MidiStateController.Instance.GetState_Mute(MidiIn, 0, SelectedTrack + (int)eSwitchID.Mute_Ch1);
 		}
 
 		public override string GetLCDRow(int nr, string row)
